@@ -1,0 +1,30 @@
+using iTextSharp.text;
+using iTextSharp.text.pdf;
+using ElteVio.Localization;
+using System.IO;
+
+namespace ElteVio.UWP.Helpers
+{
+    public sealed class PdfReportHelper
+    {
+        public static MemoryStream AddFooterToDocument(byte[] bytes, string appVersion)
+        {
+            var townFont = FontFactory.GetFont("Helvetica", 11f, Font.NORMAL, BaseColor.BLACK);
+            using (var ms = new MemoryStream())
+            {
+                var tempReader = new PdfReader(bytes);
+                using (var pdfStamper = new PdfStamper(tempReader, ms))
+                {
+                    var pageCount = tempReader.NumberOfPages;
+                    for (var i = 1; i <= pageCount; i++)
+                    {
+                        ColumnText.ShowTextAligned(pdfStamper.GetUnderContent(i), Element.ALIGN_LEFT, new Phrase(new string('_', 88), townFont), 27, 35, 0);
+                        ColumnText.ShowTextAligned(pdfStamper.GetUnderContent(i), Element.ALIGN_LEFT, new Phrase(string.Format(AppResource.Report_FooterPageOf, i.ToString(), pageCount), townFont), 500f, 20, 0);
+                        ColumnText.ShowTextAligned(pdfStamper.GetUnderContent(i), Element.ALIGN_RIGHT, new Phrase(string.Format(AppResource.Report_FooterDescription, appVersion), townFont), 300f, 20, 0);
+                    }
+                }
+                return ms;
+            }
+        }
+    }
+}

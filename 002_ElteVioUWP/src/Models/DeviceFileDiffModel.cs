@@ -1,0 +1,11 @@
+namespace ElteVio.UWP.Models
+{
+    public sealed class DeviceFileDiffModel : DeviceFileInfoModel
+    {
+        public DeviceFileDiffModel(string filePath) : base(filePath)
+        {
+        }
+
+        public ReqiuredActionType ReqiuredActionType { get; set; }
+    }
+}

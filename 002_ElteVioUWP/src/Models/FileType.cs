@@ -1,0 +1,9 @@
+namespace ElteVio.UWP.Models
+{
+    public enum FileType
+    {
+        Unknown,
+        Folder,
+        File
+    }
+}

@@ -1,0 +1,17 @@
+namespace ElteVio.UWP.Models
+{
+    public class MemNode
+    {
+        public string MemPath { get; set; }
+        public string MemData { get; set; }
+        public MemNode(string memPath)
+        {
+            MemPath = memPath;
+        }
+        public MemNode(string memPath, string memData)
+        {
+            MemPath = memPath;
+            MemData = memData;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace ElteVio.UWP.Models
+{
+    public enum MemType
+    {
+        Folder,
+        File
+    }
+}

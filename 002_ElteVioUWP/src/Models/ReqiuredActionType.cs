@@ -1,0 +1,8 @@
+namespace ElteVio.UWP.Models
+{
+    public enum ReqiuredActionType
+    {
+        Create,
+        Remove
+    }
+}

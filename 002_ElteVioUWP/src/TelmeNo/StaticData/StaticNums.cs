@@ -1,0 +1,8 @@
+namespace TelmeNo.StaticData
+{
+    public sealed class StaticNums
+    {
+        public static int MaxSecondsScan = 30;
+        public static int MaxSecondsPair = 10;
+    }
+}
