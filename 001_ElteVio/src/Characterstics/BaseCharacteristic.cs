@@ -19,6 +19,8 @@ namespace ElteVio.Characterstics
         /// </summary>
         public static Guid ServiceId { get; protected set; }
         public static Guid CharacteristicId { get; protected set; }
+        protected IService Service { get; set; }
+        protected ICharacteristic Characteristic { get; set; }
 
         /// <summary>
         /// Base class for define device characerstic

@@ -97,7 +97,7 @@ namespace ElteVio.Characterstics
                 // Delegate equality compares target and method, so the same method on the same
                 // object passed twice is attached only once.
                 if (Characteristic != null
-                    && !SubscribedEventhandlers.Any(e => e == valueUpdateHandler))
+                    && !SubscribedEventhandlers.Any(e => e.Equals(valueUpdateHandler)))
                 {
                     // The list and the event are updated together so that UnsubscribeAsync can
                     // later find and detach this handler.
@@ -125,7 +125,7 @@ namespace ElteVio.Characterstics
                 // A handler that is not in the list is ignored, so unsubscribing twice, or
                 // unsubscribing one that was never added, does nothing.
                 if (Characteristic != null
-                    && SubscribedEventhandlers.Any(e => e == valueUpdateHandler))
+                    && SubscribedEventhandlers.Any(e => e.Equals(valueUpdateHandler)))
                 {
                     SubscribedEventhandlers.Remove(valueUpdateHandler);
                     Characteristic.ValueUpdated -= valueUpdateHandler;

@@ -13,6 +13,8 @@ namespace ElteVio.Views
     [DesignTimeVisible(false)]
     public sealed partial class ItemDetailPage : ContentPage
     {
+        ItemDetailViewModel viewModel;
+
         public ItemDetailPage(ItemDetailViewModel viewModel)
         {
             InitializeComponent();
