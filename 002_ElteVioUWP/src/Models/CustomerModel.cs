@@ -14,6 +14,9 @@ namespace ElteVio.UWP.Models
         public string Email { get; set; }
         public string CustomerNo { get; set; }
 
+        /// <summary>Used by JsonHelper when the stored list is read back.</summary>
+        public CustomerModel() { }
+
         public CustomerModel(string company, string contactPerson, string address, string zipCode, string place, string phone, string email, string customerNo)
         {
             Id = Guid.NewGuid();

@@ -15,6 +15,9 @@ namespace ElteVio.UWP.Models
         public string TestPerson { get; set; }
         public string ImagePath { get; set; }
 
+        /// <summary>Used by JsonHelper when the stored list is read back.</summary>
+        public UserModel() { }
+
         public UserModel(string company, string contactPerson, string address, string zipCode, string place, string phone, string email, string testPerson, string imagePath)
         {
             Id = Guid.NewGuid();
