@@ -55,6 +55,23 @@ namespace TelmeNo.Services
 
     #endregion
 
+    #region Constructor
+
+    /// <summary>
+    ///  Creates the watcher and joins its received and stopped handlers
+    /// </summary>
+    public DnaBluetoothLEAdvertisementWatcher() {
+      mDiscoveredDevices = new Dictionary<String, DnaBluetoothLEDevice>();
+      mThreadLock = new Object();
+      mWatcher = new BluetoothLEAdvertisementWatcher {
+        ScanningMode = BluetoothLEScanningMode.Active
+      };
+      mWatcher.Received += WatcherAdvertisementReceivedAsync;
+      mWatcher.Stopped += WatcherStopped;
+    } // DnaBluetoothLEAdvertisementWatcher()
+
+    #endregion
+
     #region Watcher Management
 
     /// <summary>
