@@ -265,7 +265,7 @@ namespace ElteVio.UWP.Frames
             }
             try
             {
-                byte[] pdfReport = PdfCreator.CreatePdfReport(saveFile.Path, selectedCustomer, selectedUser, incudedNodes, TbMemComment.Text, AboutFrame.GetAppVersion());
+                byte[] pdfReport = PdfCreator.CreatePdfReport(saveFile.Path, selectedCustomer, selectedUser, incudedNodes, TbMemComment.Text, AboutFrame.GetAppVersion(), rootPage.SelectedBleDeviceName, rootPage.SerialNumber);
 
                 var result = await FileChangerHelper.SaveDataToFile(saveFile, pdfReport);
 

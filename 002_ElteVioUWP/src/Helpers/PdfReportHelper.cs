@@ -7,7 +7,7 @@ namespace ElteVio.UWP.Helpers
 {
     public sealed class PdfReportHelper
     {
-        public static MemoryStream AddFooterToDocument(byte[] bytes, string appVersion)
+        public static MemoryStream AddFooterToDocument(byte[] bytes, string deviceName, string serialNumber)
         {
             var townFont = FontFactory.GetFont("Helvetica", 11f, Font.NORMAL, BaseColor.BLACK);
             using (var ms = new MemoryStream())
@@ -20,7 +20,7 @@ namespace ElteVio.UWP.Helpers
                     {
                         ColumnText.ShowTextAligned(pdfStamper.GetUnderContent(i), Element.ALIGN_LEFT, new Phrase(new string('_', 88), townFont), 27, 35, 0);
                         ColumnText.ShowTextAligned(pdfStamper.GetUnderContent(i), Element.ALIGN_LEFT, new Phrase(string.Format(AppResource.Report_FooterPageOf, i.ToString(), pageCount), townFont), 500f, 20, 0);
-                        ColumnText.ShowTextAligned(pdfStamper.GetUnderContent(i), Element.ALIGN_RIGHT, new Phrase(string.Format(AppResource.Report_FooterDescription, appVersion), townFont), 300f, 20, 0);
+                        ColumnText.ShowTextAligned(pdfStamper.GetUnderContent(i), Element.ALIGN_RIGHT, new Phrase(string.Format(AppResource.Report_FooterDescription, deviceName, serialNumber), townFont), 300f, 20, 0);
                     }
                 }
                 return ms;

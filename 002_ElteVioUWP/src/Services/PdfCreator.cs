@@ -19,7 +19,7 @@ namespace ElteVio.UWP.Services
         static Font helveticaBigBold = new Font(Font.FontFamily.HELVETICA, 18, Font.BOLD);
         static BaseColor blackColor = new BaseColor(0, 0, 0);
         static BaseColor grayColor = new BaseColor(220, 220, 220);
-        public static byte[] CreatePdfReport(string pdfPath, CustomerModel customerModel, UserModel userModel, List<MemNode> memNodes, string comments, string appVersion)
+        public static byte[] CreatePdfReport(string pdfPath, CustomerModel customerModel, UserModel userModel, List<MemNode> memNodes, string comments, string appVersion, string deviceName, string serialNumber)
         {
             try
             {
@@ -43,7 +43,7 @@ namespace ElteVio.UWP.Services
 
                         document.Add(chunk);
 
-                        var title = new Paragraph(AppResource.Report_Subtitle + "\n", helvetica);
+                        var title = new Paragraph(AppResource.Report_Subtitle + appVersion + "\n", helvetica);
                         var line = new Chunk(new iTextSharp.text.pdf.draw.LineSeparator(2.0F, 100f, blackColor, Element.ALIGN_LEFT, 0));
                         var line2 = new Chunk(new iTextSharp.text.pdf.draw.LineSeparator(1.0F, 100f, blackColor, Element.ALIGN_LEFT, 0));
 
@@ -210,7 +210,7 @@ namespace ElteVio.UWP.Services
                         var result = stream.ToArray();
                         try
                         {
-                            return PdfReportHelper.AddFooterToDocument(result, appVersion).ToArray();
+                            return PdfReportHelper.AddFooterToDocument(result, deviceName, serialNumber).ToArray();
                         }
                         catch (Exception exc)
                         {
