@@ -35,5 +35,13 @@ namespace ElteVio.Tests
             Assert.Contains("(R = 550 MOhm)", first);
             Assert.DoesNotContain("Function :", first);
         }
+
+        [Fact]
+        public void CustomerOnlyReportHoldsTheCustomer()
+        {
+            byte[] pdf = PdfCreator.CreatePdfReport("r.pdf", new CustomerModel { Company = "Client" }, null, null, null, "1", "EV-1", "SN42");
+
+            Assert.Contains("(Client)", Encoding.ASCII.GetString(new PdfReader(pdf).GetPageContent(1)));
+        }
     }
 }

@@ -84,5 +84,20 @@ namespace ElteVio.Tests
             Assert.Equal(user.Id, Assert.Single(users).Id);
             Assert.Equal("logo.png", users[0].ImagePath);
         }
+
+        [Fact]
+        public void SavedMeasurementsAndLogsReadBack()
+        {
+            var saved = new MemsStructure("note", new List<MemNode> { new MemNode("/Site/M1_", "R = 550 MOhm") });
+            var logs = new List<LogMemData> { new LogMemData("/log_1", "log 1", "t;v\r\n1;2") };
+
+            var structure = JsonHelper.AsObject<MemsStructure>(JsonHelper.AsJson(saved));
+            var log = Assert.Single(JsonHelper.AsObjectList<LogMemData>(JsonHelper.AsJsonList(logs)));
+
+            Assert.Equal("note", structure.Comment);
+            Assert.Equal("R = 550 MOhm", Assert.Single(structure.MemNodes).MemData);
+            Assert.Equal("/log_1", log.MemPath);
+            Assert.Equal("t;v\r\n1;2", log.CsvData);
+        }
     }
 }

@@ -549,7 +549,7 @@ namespace ElteVio.UWP.Frames
                     if (!string.IsNullOrEmpty(item))
                         filetype = FileType.File;
 
-                    var pathDisplay = new PathDisplay(item, item, partialPath, filetype, path.MemData);
+                    var pathDisplay = new PathDisplay(item, item, partialPath, filetype, path.MemData) { AddData = path.CsvData };
 
                     TreeViewNode[] sameItems = GetSameNodes(treeView.RootNodes, partialPath).ToArray();
                     if (sameItems.Length == 0)

@@ -256,7 +256,7 @@ namespace ElteVio.UWP.Frames
             {
                 Source = new Windows.UI.Xaml.Media.Imaging.BitmapImage(new Uri(path, uriKind))
                 {
-                    CreateOptions = Windows.UI.Xaml.Media.Imaging.BitmapCreateOptions.BackgroundCreation
+                    CreateOptions = Windows.UI.Xaml.Media.Imaging.BitmapCreateOptions.None
                 }
             });
         }

@@ -137,12 +137,12 @@ namespace ElteVio.UWP.Helpers
                 {
                     if (!File.Exists(storageFolder.Path + "\\" + Path.GetFileName(filePath))) //不重复移动
                     {
-                        File.SetAttributes(filePath, FileAttributes.Normal);
+                        File.SetAttributes(filePath, System.IO.FileAttributes.Normal);
                         File.Copy(filePath, storageFolder.Path + "\\" + Path.GetFileName(filePath));
                     }
                     else //要移动的文件名重复，添加文件名末尾
                     {
-                        File.SetAttributes(filePath, FileAttributes.Normal);
+                        File.SetAttributes(filePath, System.IO.FileAttributes.Normal);
                         newFileName = AddNumToFileName(filePath);
                         File.Copy(filePath, storageFolder.Path + "\\" + Path.GetFileName(newFileName));
                     }

@@ -3,6 +3,10 @@ namespace ElteVio.UWP.Models
     public sealed class LogMemData : MemNode
     {
         public string CsvData { get; set; }
+
+        /// <summary>Used by JsonHelper when a saved log list is read back.</summary>
+        public LogMemData() { }
+
         public LogMemData(string memPath) : base(memPath)
         {
 

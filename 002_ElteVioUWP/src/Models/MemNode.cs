@@ -4,6 +4,10 @@ namespace ElteVio.UWP.Models
     {
         public string MemPath { get; set; }
         public string MemData { get; set; }
+
+        /// <summary>Used by JsonHelper when a saved structure is read back.</summary>
+        public MemNode() { }
+
         public MemNode(string memPath)
         {
             MemPath = memPath;

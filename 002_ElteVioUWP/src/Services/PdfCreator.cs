@@ -130,6 +130,7 @@ namespace ElteVio.UWP.Services
                             table.AddCell(transferData);
                         }
 
+                        table.CompleteRow();
                         document.Add(table);
 
                         if (userModel != null)

@@ -207,7 +207,7 @@ namespace TelmeNo.Services
       } // lock (mThreadLock)
 
       // New device discovered
-      DeviceDiscovered.Invoke(device);
+      DeviceDiscovered?.Invoke(device);
 
       // Device name changed
       if (isDeviceNameChanged) {
@@ -546,7 +546,7 @@ namespace TelmeNo.Services
     /// </summary>
     private void WatcherStopped(BluetoothLEAdvertisementWatcher watcher, BluetoothLEAdvertisementWatcherStoppedEventArgs e) {
       // StoppedListening is raised only from this handler, and it forwards no details of the stop.
-      StoppedListening.Invoke();
+      StoppedListening?.Invoke();
     } // WatcherStopped(..)
   } // DnaBluetoothLEAdvertisementWatcher
 } // TelmeNo.Services
