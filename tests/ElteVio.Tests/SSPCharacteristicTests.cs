@@ -54,14 +54,52 @@ namespace ElteVio.Tests
         }
 
         [Fact]
-        public async Task SubscribeToDeviceWithoutServiceAttachesNothing()
+        public async Task DeviceWithoutServiceAttachesAndWritesNothing()
         {
             var device = new DeviceStandIn(System.Guid.NewGuid(), DeviceConstants.SppCharacteristic, Serial);
+            var characteristic = new SSPCharacteristic();
             void Handler(object sender, CharacteristicUpdatedEventArgs e) { }
 
-            await new SSPCharacteristic().SubscribeAsync(device, Handler);
+            await characteristic.SubscribeAsync(device, Handler);
+            await characteristic.StartListening(device);
+            await characteristic.WriteASync(device, new byte[] { 1 });
+            await characteristic.StopListening(device);
 
             Assert.DoesNotContain((System.EventHandler<CharacteristicUpdatedEventArgs>)Handler, BaseNotifiableCharacteristic.SubscribedEventhandlers);
+            Assert.Equal(0, device.Characteristic.StartCount);
+            Assert.Empty(device.Characteristic.Written);
+        }
+
+        [Fact]
+        public async Task NotifyOnlyCharacteristicStartsAndStops()
+        {
+            var device = new DeviceStandIn(DeviceConstants.SppService, DeviceConstants.SppCharacteristic,
+                CharacteristicPropertyType.Notify);
+            var characteristic = new SSPCharacteristic();
+
+            await characteristic.StartListening(device);
+            await characteristic.StopListening(device);
+
+            Assert.Equal(1, device.Characteristic.StartCount);
+            Assert.Equal(1, device.Characteristic.StopCount);
+        }
+
+        [Fact]
+        public async Task FailedLookupReachesTheCaller()
+        {
+            var device = new DisconnectedDevice();
+            var characteristic = new SSPCharacteristic();
+            void Handler(object sender, CharacteristicUpdatedEventArgs e) { }
+
+            await Assert.ThrowsAsync<System.InvalidOperationException>(() => characteristic.StartListening(device));
+            await Assert.ThrowsAsync<System.InvalidOperationException>(() => characteristic.WriteASync(device, new byte[] { 1 }));
+            await Assert.ThrowsAsync<System.InvalidOperationException>(() => characteristic.SubscribeAsync(device, Handler));
+        }
+
+        sealed class DisconnectedDevice : Plugin.BLE.Abstractions.Contracts.IDevice
+        {
+            public Task<Plugin.BLE.Abstractions.Contracts.IService> GetServiceAsync(System.Guid id) =>
+                throw new System.InvalidOperationException("disconnected");
         }
     }
 }

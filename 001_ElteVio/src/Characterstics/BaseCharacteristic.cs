@@ -28,8 +28,8 @@ namespace ElteVio.Characterstics
         /// <param name="device">Selected device</param>
         protected async Task DefineCharacterstic(IDevice device)
         {
-            // Any exception is swallowed, so after the await Service or Characteristic can still
-            // be null.
+            // A lookup that throws passes its exception on to the caller; a device that lacks the
+            // service or characteristic leaves Service or Characteristic null.
             try
             {
                 if (device != null)
@@ -43,7 +43,7 @@ namespace ElteVio.Characterstics
             }
             catch (Exception)
             {
-
+                throw;
             }
         }
     }

@@ -46,8 +46,9 @@ namespace ElteVio.Characterstics
 
             // The static flag means a second call while updates are running skips
             // StartUpdatesAsync, even when that call comes through a different instance.
-            if (Characteristic.Properties.HasFlag(Plugin.BLE.Abstractions.CharacteristicPropertyType.Indicate
-                | Plugin.BLE.Abstractions.CharacteristicPropertyType.Notify)
+            if (Characteristic != null
+                && (Characteristic.Properties & (Plugin.BLE.Abstractions.CharacteristicPropertyType.Indicate
+                | Plugin.BLE.Abstractions.CharacteristicPropertyType.Notify)) != 0
                 && !IsListening)
             {
                 await Characteristic.StartUpdatesAsync();
@@ -70,8 +71,9 @@ namespace ElteVio.Characterstics
 
             // Mirrors StartListening: it stops only when the shared flag says updates were
             // started, so stopping twice issues one StopUpdatesAsync.
-            if (Characteristic.Properties.HasFlag(Plugin.BLE.Abstractions.CharacteristicPropertyType.Indicate
-                | Plugin.BLE.Abstractions.CharacteristicPropertyType.Notify)
+            if (Characteristic != null
+                && (Characteristic.Properties & (Plugin.BLE.Abstractions.CharacteristicPropertyType.Indicate
+                | Plugin.BLE.Abstractions.CharacteristicPropertyType.Notify)) != 0
                 && IsListening)
             {
                 await Characteristic.StopUpdatesAsync();
@@ -87,9 +89,9 @@ namespace ElteVio.Characterstics
         /// <returns></returns>
         public async Task SubscribeAsync(IDevice device, EventHandler<CharacteristicUpdatedEventArgs> valueUpdateHandler)
         {
-            // Any exception, including one from DefineCharacterstic, is caught and discarded, so
-            // the returned task completes without fault and the caller cannot tell whether the
-            // handler was attached.
+            // Any exception, including one from DefineCharacterstic, is passed on to the caller, so
+            // a task that completes without fault means the handler is attached, or there is no
+            // characteristic to attach it to.
             try
             {
                 await DefineCharacterstic(device);
@@ -107,6 +109,7 @@ namespace ElteVio.Characterstics
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -133,6 +136,7 @@ namespace ElteVio.Characterstics
             }
             catch (Exception)
             {
+                throw;
             }
         }
     }

@@ -31,9 +31,9 @@ namespace ElteVio.Characterstics
         {
             await DefineCharacterstic(device);
 
-            // Data is written only when the characteristic reports it can be written; otherwise it
-            // is dropped and the task still completes normally.
-            if (Characteristic.CanWrite)
+            // Data is written only when the device has the characteristic and it reports it can be
+            // written; otherwise it is dropped and the task still completes normally.
+            if (Characteristic != null && Characteristic.CanWrite)
             {
                 await Characteristic.WriteAsync(data);
             }
