@@ -166,9 +166,9 @@ namespace ElteVio.UWP
                 TbFWVersion.Text = "FW-OTA: " + fwVersion;
             });
 
-            diviceStatusUpdate = new Thread(UpdateDeviceStatus);
-            if (!diviceStatusUpdate.IsAlive)
+            if (diviceStatusUpdate == null)
             {
+                diviceStatusUpdate = new Thread(UpdateDeviceStatus);
                 diviceStatusUpdate.Start();
             }
         }

@@ -12,7 +12,7 @@ namespace ElteVio.Tests
         [Fact]
         public void MeasurementReportHasTablesAndFooterOnEveryPage()
         {
-            var nodes = new List<MemNode> { new MemNode("/Site/Room/M1_", "Filename : M1\nFunction : RISO\nR = 550 MOhm") };
+            var nodes = new List<MemNode> { new MemNode("/Site/Room/M1_", "Filename : M1\nFunction : RISO\nR = 550 MOhm\nR = 550 MOhm") };
             var user = new UserModel { Company = "Acme", TestPerson = "Ann" };
             var customer = new CustomerModel { Company = "Client" };
 
@@ -32,8 +32,19 @@ namespace ElteVio.Tests
             Assert.Contains("(RISO)", first);
             Assert.Contains("(Site/Room)", first);
             Assert.Contains("(M1)", first);
-            Assert.Contains("(R = 550 MOhm)", first);
+            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(first, @"\(R = 550 MOhm\)").Count);
             Assert.DoesNotContain("Function :", first);
+        }
+
+        [Fact]
+        public void FooteredReportCanBeReadBack()
+        {
+            byte[] pdf = PdfCreator.CreatePdfReport("r.pdf", null, null, null, null, "1", "EV-1", "SN42");
+
+            var footered = ElteVio.UWP.Helpers.PdfReportHelper.AddFooterToDocument(pdf, "EV-1", "SN42");
+
+            Assert.Equal(0, footered.Position);
+            Assert.Equal("%PDF", Encoding.ASCII.GetString(footered.ToArray(), 0, 4));
         }
 
         [Fact]

@@ -191,9 +191,10 @@ namespace ElteVio.UWP.Frames
 
         private async void BtnGetCustomers_Click(object sender, RoutedEventArgs e)
         {
-            this.Customers = await GetAllCustomers();
-            if (this.Customers is not null)
+            var customers = await GetAllCustomers();
+            if (customers is not null)
             {
+                this.Customers = customers;
                 CbCustomersList.Items.Clear();
                 foreach (var c in this.Customers) { CbCustomersList.Items.Add(new ComboBoxItem() { Content = c.ToString(), Tag = c }); }
             }

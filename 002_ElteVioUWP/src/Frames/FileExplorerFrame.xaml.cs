@@ -129,7 +129,12 @@ namespace ElteVio.UWP.Frames
                     GattCharacteristic characteristic = await BleWatcher.GetCharacteristicsFromDevice(selectedBleDeviceId, StaticServices.SppService, StaticServices.SppCharacteristic);
                     if (characteristic is not null)
                     {
-                        await SubForCharacteristic(characteristic);
+                        this.OnFormatDataSuccessEventHandler -= OnFormatDataSuccessHandler;
+                        if (await SubForCharacteristic(characteristic) != GattCommunicationStatus.Success)
+                        {
+                            rootPage.NotifyUser(AppResource.Warning_CommandError, NotifyType.ErrorMessage);
+                            return;
+                        }
                         await this.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => FileFormatingLoader.Visibility = Visibility.Visible);
                         await this.FormatData(characteristic);
                     }
@@ -160,8 +165,13 @@ namespace ElteVio.UWP.Frames
                 GattCharacteristic characteristic = await BleWatcher.GetCharacteristicsFromDevice(selectedBleDeviceId, StaticServices.SppService, StaticServices.SppCharacteristic);
                 if (characteristic is not null)
                 {
+                    this.OnFormatDataSuccessEventHandler -= OnFormatDataSuccessHandler;
                     this.OnFormatDataSuccessEventHandler += OnFormatDataSuccessHandler;
-                    await SubForCharacteristic(characteristic);
+                    if (await SubForCharacteristic(characteristic) != GattCommunicationStatus.Success)
+                    {
+                        rootPage.NotifyUser(AppResource.Warning_CommandError, NotifyType.ErrorMessage);
+                        return;
+                    }
                     await this.FormatData(characteristic);
                 }
                 else
@@ -418,9 +428,9 @@ namespace ElteVio.UWP.Frames
                     rootPage.NotifyUser($"{fileUpdateStatus}", NotifyType.ErrorMessage);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                rootPage.NotifyUser(ex.Message, NotifyType.ErrorMessage);
             }
         }
 
@@ -872,6 +882,7 @@ namespace ElteVio.UWP.Frames
             if (!sendResult.IsSuccessful)
             {
                 rootPage.NotifyUser(AppResource.Warning_FormatError, NotifyType.ErrorMessage);
+                HandleFinishedRequest(characteristic);
             }
         }
 
@@ -983,6 +994,17 @@ namespace ElteVio.UWP.Frames
                     PreviousParent.Children.Insert(DraggedItemPreviousPosition, itemInfo);
                     return;
                 }
+                SetNodePath(itemInfo, itemContent.Path);
+            }
+        }
+
+        private void SetNodePath(TreeViewNode node, string parentPath)
+        {
+            var content = (PathDisplay)node.Content;
+            content.Path = parentPath + content.Name + "/";
+            foreach (var child in node.Children)
+            {
+                SetNodePath(child, content.Path);
             }
         }
 

@@ -31,7 +31,7 @@ namespace ElteVio.UWP.Frames
                 case "no":
                     NorwegianButton.IsChecked = true;
                     break;
-                case "sw":
+                case "sv":
                     SwedishButton.IsChecked = true;
                     break;
                 default:
@@ -65,10 +65,10 @@ namespace ElteVio.UWP.Frames
                     break;
 
                 case "Swedish":
-                    if (currentLanguage != "sw")
+                    if (currentLanguage != "sv")
                     {
-                        ApplicationLanguages.PrimaryLanguageOverride = "sw";
-                        localSettings.Values["LanguageCulture"] = "sw";
+                        ApplicationLanguages.PrimaryLanguageOverride = "sv";
+                        localSettings.Values["LanguageCulture"] = "sv";
 
                         await new MessageDialog(AppResource.RelaunchAppMessage).ShowAsync();
                     }

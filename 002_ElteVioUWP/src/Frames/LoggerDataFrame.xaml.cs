@@ -221,6 +221,7 @@ namespace ElteVio.UWP.Frames
                     this.memsFileArray.Clear();
                     this.LastRequestDataTime = DateTime.UtcNow;
                     this.DataReceived = false;
+                    this.LogDataReceived = false;
                     this.CurrentRequestId = Guid.NewGuid();
                     this.currentCharacteristicChangesResult.Clear();
                     await this.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
@@ -484,7 +485,7 @@ namespace ElteVio.UWP.Frames
                         {
                             this.memNodes.Add(new LogMemData(filePath));
                         }
-                        var item = this.memNodes.Where(el => el.MemPath.Contains(filePath)).FirstOrDefault();
+                        var item = this.memNodes.Where(el => el.MemPath == filePath).FirstOrDefault();
                         if (item != null)
                         {
                             item.MemData = data.Replace(fileName, fileName.TrimEnd('_'));

@@ -340,7 +340,7 @@ namespace ElteVio.UWP.Frames
             else
             {
                 await Dispatcher.RunAsync(Windows.UI.Core.CoreDispatcherPriority.Normal,
-                delegate () { FileTreeView.RootNodes.Clear(); PopulateTreeViewAsync(FileTreeView, memNodes, '/'); });
+                delegate () { FileTreeView.RootNodes.Clear(); PopulateTreeViewAsync(FileTreeView, memNodes.ToList(), '/'); });
                 HandleFinishedRequest(characteristic);
             }
         }
@@ -698,6 +698,7 @@ namespace ElteVio.UWP.Frames
                     currentCommand = CommandType.GetConfirmedMemList;
                     DataReceived = false;
                     CurrentRequestId = Guid.NewGuid();
+                    RequestHistory.Add(CurrentRequestId);
 
                     Device.StartTimer(TimeoutPerCommand, () =>
                     {
@@ -786,7 +787,7 @@ namespace ElteVio.UWP.Frames
             Action final = async () =>
             {
                 await Dispatcher.RunAsync(Windows.UI.Core.CoreDispatcherPriority.Normal,
-                    delegate () { FileTreeView.RootNodes.Clear(); PopulateTreeViewAsync(FileTreeView, memNodes, '/'); });
+                    delegate () { FileTreeView.RootNodes.Clear(); PopulateTreeViewAsync(FileTreeView, memNodes.ToList(), '/'); });
                 rootPage.NotifyUser(AppResource.NoMeasurementDataFound, NotifyType.StatusMessage);
                 HandleFinishedRequest(characteristic);
             };
@@ -834,7 +835,7 @@ namespace ElteVio.UWP.Frames
                     delegate ()
                     {
                         FileTreeView.RootNodes.Clear();
-                        PopulateTreeViewAsync(FileTreeView, memNodes, '/');
+                        PopulateTreeViewAsync(FileTreeView, memNodes.ToList(), '/');
                     });
 
             rootPage.NotifyUser(AppResource.MeasurementDataSuccessReceivedMessage, NotifyType.SuccessMessage);

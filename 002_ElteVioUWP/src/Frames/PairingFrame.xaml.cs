@@ -8,6 +8,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Storage.Streams;
 using Windows.UI.Core;
 using Windows.UI.Xaml.Controls;
@@ -30,6 +31,11 @@ namespace ElteVio.UWP.Frames
         {
             InitializeComponent();
             BleWatcher = new DnaBluetoothLEAdvertisementWatcher();
+            BleWatcher.StartedListening += () => { Watcher_Started(); };
+            BleWatcher.StoppedListening += () => { Watcher_Stopped(); };
+            BleWatcher.NewDeviceDiscovered += async (device) => { await NewDevice_DiscoveredAsync(device); };
+            BleWatcher.DeviceNameChanged += (device) => { DeviceName_Changed(device); };
+            BleWatcher.DeviceTimeout += (device) => { Device_Timeout(device); };
 
             BtnPair.Content = AppResource.Button_Pair;
             BtnScanDevices.Content = AppResource.Button_StartScaning;
@@ -40,12 +46,6 @@ namespace ElteVio.UWP.Frames
         {
             if(BtnScanDevices.Content.ToString() == AppResource.Button_StartScaning)
             {
-                BleWatcher.StartedListening += () => { Watcher_Started(); };
-                BleWatcher.StoppedListening += () => { Watcher_Stopped(); };
-                BleWatcher.NewDeviceDiscovered += async (device) => { await NewDevice_DiscoveredAsync(device); };
-                BleWatcher.DeviceNameChanged += (device) => { DeviceName_Changed(device); };
-                BleWatcher.DeviceTimeout += (device) => { Device_Timeout(device); };
-
                 BleWatcher.StartListening();
             }
             else
@@ -85,27 +85,34 @@ namespace ElteVio.UWP.Frames
                         //Track device with Device name.
                         if (device.Paired == true)
                         {
-                            rootPage.NotifyUser(string.Format(AppResource.DevicePairedButNotConnectedMessage, device.Name), NotifyType.StatusMessage);
-                            var connectionResult = await BleWatcher.PairToDeviceAsync(device.DeviceId);
-                            if (connectionResult.IsSuccessful == true)
+                            // This lambda runs as async void on the dispatcher, so a failure is caught here.
+                            try
                             {
-                                //Set Selected device to root page
-                                rootPage.SelectedBleDeviceId = device.DeviceId;
-                                rootPage.SelectedBleDeviceName = device.Name;
+                                rootPage.NotifyUser(string.Format(AppResource.DevicePairedButNotConnectedMessage, device.Name), NotifyType.StatusMessage);
+                                var connectionResult = await BleWatcher.PairToDeviceAsync(device.DeviceId);
+                                if (connectionResult.IsSuccessful == true)
+                                {
+                                    //Set Selected device to root page
+                                    rootPage.SelectedBleDeviceId = device.DeviceId;
+                                    rootPage.SelectedBleDeviceName = device.Name;
 
-                                //Get Serial Number.
-                                var serialNumber = await GetSerialNumber(device);
+                                    //Get Serial Number.
+                                    var serialNumber = await GetSerialNumber(device);
 
-                                //Get Firmware version.
-                                Version firmwareVersion = await GetFirmwareVersion(device);
+                                    //Get Firmware version.
+                                    Version firmwareVersion = await GetFirmwareVersion(device);
 
-                                //Move to next screen
-                                rootPage.SerialNumber = serialNumber;
-                                rootPage.FirmwareVersion = firmwareVersion;
-                                rootPage.ChangePairedDeviceName(device.Name, serialNumber, firmwareVersion?.ToString() ?? string.Empty);
-                                rootPage.NotifyUser(string.Format(AppResource.PairedMessage, device.Name), NotifyType.SuccessMessage);
+                                    //Move to next screen
+                                    rootPage.SerialNumber = serialNumber;
+                                    rootPage.FirmwareVersion = firmwareVersion;
+                                    rootPage.ChangePairedDeviceName(device.Name, serialNumber, firmwareVersion?.ToString() ?? string.Empty);
+                                    rootPage.NotifyUser(string.Format(AppResource.PairedMessage, device.Name), NotifyType.SuccessMessage);
+                                }
                             }
-
+                            catch (Exception)
+                            {
+                                rootPage.NotifyUser(string.Format(AppResource.PairingErrorMessage, device.Name), NotifyType.ErrorMessage);
+                            }
                         }
 
                         lock (this)
@@ -153,6 +160,10 @@ namespace ElteVio.UWP.Frames
             if (LbScannedDevices.SelectedItem != null)
             {
                 BtnPair.IsEnabled = true;
+            }
+            else
+            {
+                BtnPair.IsEnabled = false;
             }
         }
 
@@ -209,7 +220,11 @@ namespace ElteVio.UWP.Frames
         private async Task<string> GetSerialNumber(DnaBluetoothLEDevice device)
         {
             var serialNumberCharacteristics = await BleWatcher.GetCharacteristicsFromDevice(device.DeviceId, DeviceConstants.DeviceInformationService, DeviceConstants.SerialnNumberDeviceInformationCharacteristic);
+            if (serialNumberCharacteristics == null)
+                return string.Empty;
             var serialNumberresult = await serialNumberCharacteristics.ReadValueAsync();
+            if (serialNumberresult.Status != GattCommunicationStatus.Success)
+                return string.Empty;
             
             using (DataReader reader = DataReader.FromBuffer(serialNumberresult.Value))
             {
@@ -226,7 +241,11 @@ namespace ElteVio.UWP.Frames
         private async Task<Version> GetFirmwareVersion(DnaBluetoothLEDevice device)
         {
             var firmwareVersionCharacteristics = await BleWatcher.GetCharacteristicsFromDevice(device.DeviceId, DeviceConstants.DeviceInformationService, DeviceConstants.FirmwareDeviceInformationCharacteristic);
+            if (firmwareVersionCharacteristics == null)
+                return null;
             var firmwareVersionCharacteristicsResult = await firmwareVersionCharacteristics.ReadValueAsync();
+            if (firmwareVersionCharacteristicsResult.Status != GattCommunicationStatus.Success)
+                return null;
             
             using (DataReader reader = DataReader.FromBuffer(firmwareVersionCharacteristicsResult.Value))
             {

@@ -80,10 +80,12 @@ namespace ElteVio.UWP.Frames
                         foreach (var _user in Users)
                         {
                             CbUsersList.Items.Add(new ComboBoxItem { Content = _user.ToString(), Tag = _user });
+                            if (_user == userModel)
+                                CbUsersList.SelectedIndex = CbUsersList.Items.Count - 1;
                         }
                         #region Set Selected User in MainPage
 
-                        rootPage.SelectedUser = GetUserModel();
+                        rootPage.SelectedUser = userModel;
                         rootPage.ChangeSelectedUserName(rootPage.SelectedUser.ContactPerson);
 
                         #endregion
@@ -131,11 +133,13 @@ namespace ElteVio.UWP.Frames
                         foreach (var _user in Users)
                         {
                             CbUsersList.Items.Add(new ComboBoxItem { Content = _user.ToString(), Tag = _user, });
+                            if (_user == userModel)
+                                CbUsersList.SelectedIndex = CbUsersList.Items.Count - 1;
                         }
 
                         #region Set Selected User in MainPage
 
-                        rootPage.SelectedUser = GetUserModel();
+                        rootPage.SelectedUser = userModel;
                         rootPage.ChangeSelectedUserName(rootPage.SelectedUser.ContactPerson);
 
                         #endregion
@@ -218,10 +222,11 @@ namespace ElteVio.UWP.Frames
         }
         private async void BtnGetUsers_Click(object sender, RoutedEventArgs e)
         {
-            Users = await GetAllUsers();
+            List<UserModel> users = await GetAllUsers();
 
-            if (Users != null)
+            if (users != null)
             {
+                Users = users;
                 CbUsersList.Items.Clear();
                 foreach (var _user in Users)
                 {
@@ -242,8 +247,9 @@ namespace ElteVio.UWP.Frames
                     SetLogoImagePreview(copyFile.Path);
                 }
             }
-            catch (Exception)
-            {           
+            catch (Exception ex)
+            {
+                rootPage.NotifyUser(ex.Message, NotifyType.ErrorMessage);
             }
         }
 

@@ -49,7 +49,7 @@ namespace ElteVio.UWP.Helpers
             {
                 if (System.IO.File.Exists(filePath))
                 {
-                    StreamWriter sw = new StreamWriter(filePath);
+                    using StreamWriter sw = new StreamWriter(filePath);
                     //开始写入
                     sw.WriteLine(data);
                     //清空缓冲区

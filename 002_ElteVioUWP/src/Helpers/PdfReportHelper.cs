@@ -23,7 +23,7 @@ namespace ElteVio.UWP.Helpers
                         ColumnText.ShowTextAligned(pdfStamper.GetUnderContent(i), Element.ALIGN_RIGHT, new Phrase(string.Format(AppResource.Report_FooterDescription, deviceName, serialNumber), townFont), 300f, 20, 0);
                     }
                 }
-                return ms;
+                return new MemoryStream(ms.ToArray());
             }
         }
     }

@@ -177,10 +177,10 @@ namespace ElteVio.UWP.Services
                             foreach (var memNode in memNodes)
                             {
                                 var lastPart = memNode.MemPath.Split('/').Last();
-                                var firstPart = memNode.MemPath.Replace(lastPart, string.Empty).TrimStart('/').TrimEnd('/');
+                                var firstPart = memNode.MemPath.Substring(0, memNode.MemPath.Length - lastPart.Length).TrimStart('/').TrimEnd('/');
                                 measuringData.AddCell(new Phrase(firstPart + "\n" + lastPart.TrimEnd('_'), helvetica));
                                 var functionName = memNode.MemData.Split('\n')?.FirstOrDefault(x => x.StartsWith("Function :"))?.Split(':')?.LastOrDefault()?.Trim();
-                                var measuringRes = string.Join("\n", memNode.MemData.Split('\n').Except(memNode.MemData.Split('\n').Where(x => x.StartsWith("Filename :") || x.StartsWith("Function :"))));
+                                var measuringRes = string.Join("\n", memNode.MemData.Split('\n').Where(x => !(x.StartsWith("Filename :") || x.StartsWith("Function :"))));
                                 measuringData.AddCell(new Phrase(functionName ?? "-", helvetica));
                                 measuringData.AddCell(new Phrase(measuringRes, helvetica));
                             }
@@ -219,11 +219,10 @@ namespace ElteVio.UWP.Services
                             {
                                 return result.ToArray();
                             }
+                            throw;
                         }
                     }
                 }
-
-                return null;
             }
             catch (Exception)
             {

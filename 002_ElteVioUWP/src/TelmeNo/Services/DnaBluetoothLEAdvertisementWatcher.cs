@@ -211,14 +211,14 @@ namespace TelmeNo.Services
 
       // Device name changed
       if (isDeviceNameChanged) {
-        DeviceNameChanged.Invoke(device);
+        DeviceNameChanged?.Invoke(device);
       } // if (isDeviceNameChanged)
 
       // DeviceDiscovered fires for every stored advertisement, then the rename event, then the new
       // event. A device is never both new and renamed, because the rename test requires a known
       // device.
       if (isNewDevice) {
-        NewDeviceDiscovered.Invoke(device);
+        NewDeviceDiscovered?.Invoke(device);
       } // if (isNewDevice)
     } // WatcherAdvertisementReceivedAsync(..)
 
@@ -226,8 +226,8 @@ namespace TelmeNo.Services
     ///  Creates a new DnaBluetoothLEDevice instance.
     /// </summary>
     private async Task<DnaBluetoothLEDevice> GetBluetoothLEDeviceAsync(UInt64 address, DateTimeOffset broadcastTime, short rssi) {
-      // Try to create the device by its address
-      var sensor = await BluetoothLEDevice.FromBluetoothAddressAsync(address);
+      // Try to create the device by its address; it and its services are released on return
+      using var sensor = await BluetoothLEDevice.FromBluetoothAddressAsync(address);
 
       // Validate it
       if (sensor == null) {
@@ -246,6 +246,7 @@ namespace TelmeNo.Services
 
           // Check id
           var serviceId = service.Uuid;
+          service.Dispose();
         } // foreach( [services)
 
       } // if (services.Status == GattCommunicationStatus.Success)
@@ -278,7 +279,7 @@ namespace TelmeNo.Services
             mDiscoveredDevices.Remove(device.Key);
             // Unlike the advertisement handler's events, DeviceTimeout is raised while mThreadLock
             // is held, so its handlers run inside the lock.
-            DeviceTimeout.Invoke(device.Value);
+            DeviceTimeout?.Invoke(device.Value);
           }); // foreach(devices)
 
       } // lock (mThreadLock)
@@ -370,8 +371,8 @@ namespace TelmeNo.Services
     ///  Gets a device by its id
     /// </summary>
     public async Task<DnaBluetoothLEDevice> GetDeviceById(String deviceId) {
-      // Try to create the device by its address
-      var device = await BluetoothLEDevice.FromIdAsync(deviceId);
+      // Try to create the device by its address; it is released on return
+      using var device = await BluetoothLEDevice.FromIdAsync(deviceId);
 
       // With no advertisement behind it, the result below gets signal strength 0 and
       // DateTimeOffset.MinValue, and it is not added to the discovered devices.
