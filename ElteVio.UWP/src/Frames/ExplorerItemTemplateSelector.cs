@@ -1,22 +1,22 @@
-#pragma warning disable CS1591
+using ElteVio.UWP.Models;
+using Windows.UI.Xaml;
+using Windows.UI.Xaml.Controls;
+using TreeViewNode = Microsoft.UI.Xaml.Controls.TreeViewNode;
 
 namespace ElteVio.UWP.Frames
 {
-    public sealed class ExplorerItemTemplateSelector : global::Windows.UI.Xaml.Controls.DataTemplateSelector
+    public sealed class ExplorerItemTemplateSelector : DataTemplateSelector
     {
-        public Windows.UI.Xaml.DataTemplate FolderTemplate { get; set; }
+        public DataTemplate FolderTemplate { get; set; }
 
-        public Windows.UI.Xaml.DataTemplate FileTemplate { get; set; }
+        public DataTemplate FileTemplate { get; set; }
 
-        protected override sealed global::Windows.UI.Xaml.DataTemplate SelectTemplateCore(object item)
+        protected override sealed DataTemplate SelectTemplateCore(object item)
         {
-            if (
-         ((Models.PathDisplay)((Microsoft.UI.Xaml.Controls.TreeViewNode)item).Content).DataType != Models.FileType.Folder)
+            if (((PathDisplay)((TreeViewNode)item).Content).DataType != FileType.Folder)
                 return FileTemplate;
             return FolderTemplate;
 
         }
     }
 }
-
-#pragma warning restore CS1591

@@ -1,18 +1,19 @@
-#pragma warning disable CS1591
-
+using ElteVio.UWP.Models;
+using TelmeNo.Models;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Windows.Storage;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 
 namespace ElteVio.UWP.Frames
 {
-    public sealed partial class CustomersFrame : global::Windows.UI.Xaml.Controls.Page
+    public sealed partial class CustomersFrame : Page
     {
         //Field to store varibles from form
-        ElteVio.UWP.Models.CustomerModel SelectedCustomer = null;
+        CustomerModel SelectedCustomer = null;
         private MainPage rootPage = MainPage.Current;
-        private List<ElteVio.UWP.Models.CustomerModel> Customers = new();
+        private List<CustomerModel> Customers = new();
 
         public CustomersFrame()
         {
@@ -43,7 +44,7 @@ namespace ElteVio.UWP.Frames
             if (SelectedCustomer == null)
             {
                 var customer = GetCustomerModel();
-                var allCustomers = this.Customers ?? new List<ElteVio.UWP.Models.CustomerModel>();
+                var allCustomers = this.Customers ?? new List<CustomerModel>();
                 this.Customers ??= allCustomers;
                 allCustomers.Add(customer);
                 var customerFile = await Helpers.FilePickerHepler.GetOrCreateFileFromLocalFolder("Customers.json");
@@ -100,7 +101,7 @@ namespace ElteVio.UWP.Frames
 
         private void CbCustomersList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            SelectedCustomer = ((ComboBoxItem)this.CbCustomersList.SelectedItem)?.Tag as ElteVio.UWP.Models.CustomerModel;
+            SelectedCustomer = ((ComboBoxItem)this.CbCustomersList.SelectedItem)?.Tag as CustomerModel;
             SetCustomerForm(SelectedCustomer);
         }
 
@@ -115,22 +116,21 @@ namespace ElteVio.UWP.Frames
                     this.CbCustomersList.Items.Add(new ComboBoxItem() { Content = c.ToString(), Tag = c });
             }
         }
-        private TelmeNo.Models.MessageModel WriteAllCustomersToFile(List<ElteVio.UWP.Models.CustomerModel> Customers, string filePath)
+        private MessageModel WriteAllCustomersToFile(List<CustomerModel> customers, string filePath)
         {
-            if (Customers is not null)
+            if (customers is not null)
             {
-                string json = Helpers.JsonHelper.AsJsonList(Customers);
-                return ElteVio.UWP.Helpers.FileChangerHelper.WriteFileData(filePath, json);
+                string json = Helpers.JsonHelper.AsJsonList(customers);
+                return Helpers.FileChangerHelper.WriteFileData(filePath, json);
             }
             else
-                return new TelmeNo.Models.MessageModel(false, "");
+                return new MessageModel(false, "");
         }
 
-        private async Task<List<ElteVio.UWP.Models.CustomerModel>> GetAllCustomers(string? fileName = null)
+        private async Task<List<CustomerModel>> GetAllCustomers(string? fileName = null)
         {
-            List<ElteVio.UWP.Models.CustomerModel>
-                res = new();
-            Windows.Storage.StorageFile? file;
+            List<CustomerModel> res = new();
+            StorageFile? file;
             if (fileName != null)
                 file = await Helpers.FilePickerHepler.GetFileFromLocalFolder("Customers.json");
             else
@@ -140,7 +140,7 @@ namespace ElteVio.UWP.Frames
             {
                 var readedFile = await Helpers.FileChangerHelper.ReadFileData(file);
                 if (readedFile.IsSuccessful)
-                    res = Helpers.JsonHelper.AsObjectList<ElteVio.UWP.Models.CustomerModel>(readedFile.MessageValue);
+                    res = Helpers.JsonHelper.AsObjectList<CustomerModel>(readedFile.MessageValue);
                 else rootPage.NotifyUser(Localization.AppResource.DataReadingErrorMessage, NotifyType.ErrorMessage);
             }
             else return null;
@@ -148,18 +148,18 @@ namespace ElteVio.UWP.Frames
         }
 
 
-        private void SetCustomerForm(ElteVio.UWP.Models.CustomerModel CustomerModel)
+        private void SetCustomerForm(CustomerModel customerModel)
         {
-            if (CustomerModel is not null)
+            if (customerModel is not null)
             {
-                TbCustomerModelCompany.Text = CustomerModel.Company;
-                TbCustomerModelContactPerson.Text = CustomerModel.ContactPerson;
-                TbCustomerModelAddress.Text = CustomerModel.Address;
-                TbCustomerModelZipCode.Text = CustomerModel.ZipCode;
-                TbCustomerModelPlace.Text = CustomerModel.Place;
-                TbCustomerModelPhone.Text = CustomerModel.Phone;
-                TbCustomerModelEmail.Text = CustomerModel.Email;
-                TbCustomerModelCustomerNo.Text = CustomerModel.CustomerNo;
+                TbCustomerModelCompany.Text = customerModel.Company;
+                TbCustomerModelContactPerson.Text = customerModel.ContactPerson;
+                TbCustomerModelAddress.Text = customerModel.Address;
+                TbCustomerModelZipCode.Text = customerModel.ZipCode;
+                TbCustomerModelPlace.Text = customerModel.Place;
+                TbCustomerModelPhone.Text = customerModel.Phone;
+                TbCustomerModelEmail.Text = customerModel.Email;
+                TbCustomerModelCustomerNo.Text = customerModel.CustomerNo;
             }
             else ClearCustomerForm();
         }
@@ -176,7 +176,7 @@ namespace ElteVio.UWP.Frames
             CbCustomersList.SelectedItem = null;
         }
 
-        private ElteVio.UWP.Models.CustomerModel GetCustomerModel()
+        private CustomerModel GetCustomerModel()
         {
             var company = TbCustomerModelCompany.Text;
             var contactPerson = TbCustomerModelContactPerson.Text;
@@ -186,7 +186,7 @@ namespace ElteVio.UWP.Frames
             var phone = TbCustomerModelPhone.Text;
             var email = TbCustomerModelEmail.Text;
             var customerNo = TbCustomerModelCustomerNo.Text;
-            return new Models.CustomerModel(company, contactPerson, address, zipCode, place, phone, email, customerNo);
+            return new CustomerModel(company, contactPerson, address, zipCode, place, phone, email, customerNo);
         }
 
         private async void BtnGetCustomers_Click(object sender, RoutedEventArgs e)
@@ -201,5 +201,3 @@ namespace ElteVio.UWP.Frames
         }
     }
 }
-
-#pragma warning restore CS1591
