@@ -75,12 +75,12 @@ namespace ElteVio.UWP
 
         protected override void OnNavigatedTo(NavigationEventArgs e)
         {
-            List<Scenario> scenarios1 = new List<Scenario>();
+            List<Scenario> displayedScenarios = new List<Scenario>();
             foreach (var info in scenarios)
             {
-                scenarios1.Add(new Scenario { Title = info.Title ?? "", ClassType = info.ClassType });
+                displayedScenarios.Add(new Scenario { Title = info.Title ?? "", ClassType = info.ClassType });
             }
-            ScenarioControl.ItemsSource = scenarios1;
+            ScenarioControl.ItemsSource = displayedScenarios;
 
             if (Window.Current.Bounds.Width < 640)
             {

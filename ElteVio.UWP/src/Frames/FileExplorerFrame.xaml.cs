@@ -328,8 +328,8 @@ namespace ElteVio.UWP.Frames
             }
             this.TbFolderOrFileName.Text = string.Empty;
             var newFolder = new PathDisplay(folderName, folderName, path + folderName + "/", FileType.Folder);
-            var TreeViewNode = new TreeViewNode() { Content = newFolder };
-            selectedNode.Children.Add(TreeViewNode);
+            var treeViewNode = new TreeViewNode() { Content = newFolder };
+            selectedNode.Children.Add(treeViewNode);
             currentNodesCount++;
             await this.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => NodesCounter.Text = currentNodesCount.ToString());
             rootPage.NotifyUser(AppResource.Notification_FolderAdded, NotifyType.SuccessMessage);
@@ -369,11 +369,11 @@ namespace ElteVio.UWP.Frames
                 return;
             }
             this.TbFolderOrFileName.Text = string.Empty;
-            var newFolderNameDisplay = fileName ?? "";
-            var newFolderName = fileName + "_";
-            var newFolder = new PathDisplay(newFolderName, newFolderNameDisplay, path + newFolderName + "/", FileType.File);
-            var TreeViewNode = new TreeViewNode() { Content = newFolder };
-            selectedNode.Children.Add(TreeViewNode);
+            var newFileNameDisplay = fileName ?? "";
+            var newFileName = fileName + "_";
+            var newFile = new PathDisplay(newFileName, newFileNameDisplay, path + newFileName + "/", FileType.File);
+            var treeViewNode = new TreeViewNode() { Content = newFile };
+            selectedNode.Children.Add(treeViewNode);
             currentNodesCount++;
             await this.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => NodesCounter.Text = currentNodesCount.ToString());
             rootPage.NotifyUser(AppResource.Notification_FileAdded, NotifyType.SuccessMessage);
@@ -555,30 +555,30 @@ namespace ElteVio.UWP.Frames
                 if (path == string.Empty) continue;
 
                 string itemPath = string.Empty;
-                var directorNames = path.Split(pathSeparator);
-                foreach (string directorName in directorNames)
+                var directoryNames = path.Split(pathSeparator);
+                foreach (string directoryName in directoryNames)
                 {
-                    itemPath += directorName + pathSeparator;
+                    itemPath += directoryName + pathSeparator;
 
 
                     FileType fileType = FileType.Folder;
-                    if (directorName.Contains("_"))
+                    if (directoryName.Contains("_"))
                     {
                         fileType = FileType.File;
                     }
 
-                    var currentDirectorName = new PathDisplay(directorName, directorName.TrimEnd('_'), itemPath, fileType);
+                    var currentDirectoryName = new PathDisplay(directoryName, directoryName.TrimEnd('_'), itemPath, fileType);
                     var nodes = GetSameNodes(treeView.RootNodes, itemPath).ToArray();
                     if (nodes.Length == 0)
                     {
                         if (lastNode is null)
                         {
-                            lastNode = new TreeViewNode() { Content = currentDirectorName };
+                            lastNode = new TreeViewNode() { Content = currentDirectoryName };
                             await this.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => treeView.RootNodes.Add(lastNode));
                         }
                         else
                         {
-                            var node = new TreeViewNode() { Content = currentDirectorName };
+                            var node = new TreeViewNode() { Content = currentDirectoryName };
                             lastNode.Children.Add(node);
                             lastNode = node;
                         }

@@ -430,10 +430,10 @@ namespace ElteVio.UWP.Frames
 
         private List<MemNode> GetAllObjectsFromTree(IList<TreeViewNode> selectedNodes)
         {
-            var selectedThreeNodes = GetAllNodesFromRootNode(selectedNodes);
+            var selectedTreeNodes = GetAllNodesFromRootNode(selectedNodes);
             var res = new List<MemNode>();
 
-            foreach (var node in selectedThreeNodes)
+            foreach (var node in selectedTreeNodes)
             {
                 var nodeTag = (PathDisplay)node.Content;
 

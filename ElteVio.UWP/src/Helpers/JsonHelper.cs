@@ -5,23 +5,23 @@ namespace ElteVio.UWP.Helpers
 {
     public static class JsonHelper
     {
-        public static string AsJsonList<T>(List<T> tt)
+        public static string AsJsonList<T>(List<T> list)
         {
-            return new JavaScriptSerializer().Serialize(tt);
+            return new JavaScriptSerializer().Serialize(list);
         }
 
-        public static string AsJson<T>(T t)
+        public static string AsJson<T>(T value)
         {
-            return new JavaScriptSerializer().Serialize(t);
+            return new JavaScriptSerializer().Serialize(value);
         }
 
-        public static List<T> AsObjectList<T>(string tt)
+        public static List<T> AsObjectList<T>(string json)
         {
-            return new JavaScriptSerializer().Deserialize<List<T>>(tt);
+            return new JavaScriptSerializer().Deserialize<List<T>>(json);
         }
-        public static T AsObject<T>(string t)
+        public static T AsObject<T>(string json)
         {
-            return new JavaScriptSerializer().Deserialize<T>(t);
+            return new JavaScriptSerializer().Deserialize<T>(json);
         }
     }
 }
