@@ -37,8 +37,7 @@ namespace ElteVio.UWP.Extensions
             }
 
             var encoding = data.FirstOrDefault()?.EncodingType;
-            var resultString = encoding.GetString(bytes.ToArray());
-            return resultString;
+            return encoding.GetString(bytes.ToArray());
         }
 
         /// <summary>

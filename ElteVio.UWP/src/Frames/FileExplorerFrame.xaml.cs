@@ -548,7 +548,6 @@ namespace ElteVio.UWP.Frames
         private async Task PopulateTreeViewAsync(TreeView treeView, string[] paths, char pathSeparator)
         {
             TreeViewNode lastNode = null;
-            long count = 0;
 
             foreach (string path in paths)
             {
@@ -582,7 +581,6 @@ namespace ElteVio.UWP.Frames
                             lastNode.Children.Add(node);
                             lastNode = node;
                         }
-                        count++;
                         // Avoid to creat a folder again when it's already created
                     }
                     else
@@ -985,7 +983,7 @@ namespace ElteVio.UWP.Frames
             }
             else if (itemContent.DataType == FileType.Folder)
             {
-                var sameNodeName = draggedOverItem.Children.Select(x => x).Count(node => (node.Content as PathDisplay).Name == dragedItemContent.Name);
+                var sameNodeName = draggedOverItem.Children.Count(node => (node.Content as PathDisplay).Name == dragedItemContent.Name);
                 if (sameNodeName > 1)
                 {
                     // Two element has to have a different name

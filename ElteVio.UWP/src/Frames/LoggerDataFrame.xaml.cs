@@ -418,9 +418,7 @@ namespace ElteVio.UWP.Frames
                     cccdValue = GattClientCharacteristicConfigurationDescriptorValue.Notify;
                 }
 
-                GattCommunicationStatus status =
-                  await selectedCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(cccdValue);
-                return status;
+                return await selectedCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(cccdValue);
             }
             catch (Exception)
             {
@@ -539,7 +537,6 @@ namespace ElteVio.UWP.Frames
         {
             treeView.RootNodes.Clear();
             TreeViewNode lastNode = null;
-            Int64 index = 0;
             foreach (LogMemData path in paths)
             {
                 string partialPath = string.Empty;
@@ -576,8 +573,6 @@ namespace ElteVio.UWP.Frames
                             lastNode.Children.Add(newNode);
                             lastNode = newNode;
                         }
-
-                        index++;
                     }
                     else
                     {

@@ -175,7 +175,7 @@ namespace ElteVio.UWP.Frames
                 case CommandType.FormatData:
                     logger.TraceLog("FORMAT DATA HANDLER");
 
-                    logger.TraceLog(("Response: " + dataPart.StringData));
+                    logger.TraceLog("Response: " + dataPart.StringData);
                     if (dataPart.HasData)
                     {
                         rootPage.NotifyUser(AppResource.StructureCleareMessage, NotifyType.StatusMessage);
@@ -316,7 +316,7 @@ namespace ElteVio.UWP.Frames
             var characteristic = sender as GattCharacteristic;
 
             logger.TraceLog("OnMemListUpdated... ");
-            await UnsubForCharacteristic(characteristic); ;
+            await UnsubForCharacteristic(characteristic);
 
             if (await SubForCharacteristic(characteristic) == GattCommunicationStatus.Success)
             {
@@ -569,8 +569,7 @@ namespace ElteVio.UWP.Frames
 
             try
             {
-                GattCommunicationStatus result = await selectedCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(ccccdValue);
-                return result;
+                return await selectedCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(ccccdValue);
             }
             catch (Exception)
             {
@@ -585,8 +584,7 @@ namespace ElteVio.UWP.Frames
 
             try
             {
-                GattCommunicationStatus result = await selectedCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.None);
-                return result;
+                return await selectedCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.None);
             }
             catch (Exception)
             {
@@ -622,7 +620,6 @@ namespace ElteVio.UWP.Frames
         {
             treeView.RootNodes.Clear();
             TreeViewNode lastNode = null;
-            long itr = 0;
             foreach (var path in paths)
             {
                 string prefix = String.Empty;
@@ -654,12 +651,10 @@ namespace ElteVio.UWP.Frames
                             lastNode.Children.Add(newNode);
                             lastNode = newNode;
                         }
-                        ++itr;
                         continue;
                     }
                     lastNode = matchedNodes[0];
                 }
-                subpaths = null;
                 lastNode = null;
             }
         }
@@ -783,7 +778,7 @@ namespace ElteVio.UWP.Frames
 
         private async void HandleMemDataRecieved(GattCharacteristic characteristic, string data)
         {
-            logger.TraceLog(("HandleMemDataRecieved START"));
+            logger.TraceLog("HandleMemDataRecieved START");
             Action final = async () =>
             {
                 await Dispatcher.RunAsync(Windows.UI.Core.CoreDispatcherPriority.Normal,
@@ -813,7 +808,7 @@ namespace ElteVio.UWP.Frames
             {
                 if (!string.IsNullOrWhiteSpace(memFile) && !memFile.Contains(DeviceConstants.Commands.FileIsEmpty))
                 {
-                    logger.TraceLog(("FILEDATA "));
+                    logger.TraceLog("FILEDATA ");
                     logger.TraceLog(memFile);
 
                     var memFileName = GetFileNameFromMems(memFile);
@@ -830,7 +825,7 @@ namespace ElteVio.UWP.Frames
                 }
             }
 
-            logger.TraceLog(("HandleMemDataRecieved FINISHED "));
+            logger.TraceLog("HandleMemDataRecieved FINISHED ");
             await Dispatcher.RunAsync(Windows.UI.Core.CoreDispatcherPriority.Normal,
                     delegate ()
                     {

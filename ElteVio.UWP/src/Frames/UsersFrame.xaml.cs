@@ -361,10 +361,8 @@ namespace ElteVio.UWP.Frames
             string userModelTestPerson = TbUserModelTestPerson.Text;
             string userModelImagePath = TbUserModelImage.Text;
 
-            UserModel userModel = new UserModel(userModelCompany, userModelContactPerson, userModelAddress, userModelZipCode,
+            return new UserModel(userModelCompany, userModelContactPerson, userModelAddress, userModelZipCode,
                 userModelPlace, userModelPhone, userModelEmail, userModelTestPerson, userModelImagePath);
-
-            return userModel;
         }
 
 

@@ -82,7 +82,7 @@ namespace ElteVio.UWP.Helpers
             }
             catch (Exception ex)
             {
-                return await Task.FromResult(FileUpdateStatus.Failed);
+                return FileUpdateStatus.Failed;
             }
         }
 
@@ -104,7 +104,7 @@ namespace ElteVio.UWP.Helpers
             }
             catch (Exception ex)
             {
-                return await Task.FromResult(FileUpdateStatus.Failed);
+                return FileUpdateStatus.Failed;
             }
         }
     }

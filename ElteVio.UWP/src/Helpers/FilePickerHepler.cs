@@ -14,9 +14,7 @@ namespace ElteVio.UWP.Helpers
         {
             try
             {
-                StorageFile file = await storageFolder.GetFileAsync(fileName);
-
-                return file;
+                return await storageFolder.GetFileAsync(fileName);
             }
             catch (FileNotFoundException)
             {
@@ -31,15 +29,11 @@ namespace ElteVio.UWP.Helpers
         {
             try
             {
-                StorageFile file = await storageFolder.GetFileAsync(fileName);
-
-                return file;
+                return await storageFolder.GetFileAsync(fileName);
             }
             catch (FileNotFoundException)
             {
-                StorageFile file = await storageFolder.CreateFileAsync(fileName);
-
-                return file;
+                return await storageFolder.CreateFileAsync(fileName);
             }
             catch(Exception)
             {
@@ -57,9 +51,7 @@ namespace ElteVio.UWP.Helpers
                 {
                     filePicker.FileTypeFilter.Add(fileTypeFilter);
                 }
-                var file = await filePicker.PickSingleFileAsync();
-
-                return file;
+                return await filePicker.PickSingleFileAsync();
             }
             catch(Exception)
             {
@@ -74,8 +66,7 @@ namespace ElteVio.UWP.Helpers
             };
             savePicker.FileTypeChoices.Add("Text document", new List<string>() { ".txt" });
 
-            var file = await savePicker.PickSaveFileAsync();
-            return file;
+            return await savePicker.PickSaveFileAsync();
         }
         public static async Task<StorageFile> SaveFileAsJsonAsync()
         {
@@ -85,8 +76,7 @@ namespace ElteVio.UWP.Helpers
             };
             savePicker.FileTypeChoices.Add("JSON document", new List<string>() { ".json" });
 
-            var file = await savePicker.PickSaveFileAsync();
-            return file;
+            return await savePicker.PickSaveFileAsync();
         }
         public static async Task<StorageFile> SaveFileAsCsvAsync()
         {
@@ -96,8 +86,7 @@ namespace ElteVio.UWP.Helpers
             };
             savePicker.FileTypeChoices.Add("CSV document", new List<string>() { ".csv" });
 
-            var file = await savePicker.PickSaveFileAsync();
-            return file;
+            return await savePicker.PickSaveFileAsync();
         }
 
         public static async Task<StorageFile> SaveFileAsPdfAsync()
@@ -108,8 +97,7 @@ namespace ElteVio.UWP.Helpers
             };
             savePicker.FileTypeChoices.Add("Pdf document", new List<string>() { ".pdf" });
 
-            var file = await savePicker.PickSaveFileAsync();
-            return file;
+            return await savePicker.PickSaveFileAsync();
         }
         public static async Task<StorageFolder> GetFolderFromFolderPickerAsync()
         {
@@ -119,9 +107,7 @@ namespace ElteVio.UWP.Helpers
                 folderPicker.SuggestedStartLocation = PickerLocationId.Desktop;
                 folderPicker.FileTypeFilter.Add("*");
 
-                var folder = await folderPicker.PickSingleFolderAsync();
-
-                return folder;
+                return await folderPicker.PickSingleFolderAsync();
             }
             catch (Exception)
             {

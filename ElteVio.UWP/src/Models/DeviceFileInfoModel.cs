@@ -55,7 +55,7 @@ namespace ElteVio.UWP.Models
             {
                 if (!string.IsNullOrEmpty(FilePath))
                 {
-                    return FilePath.GetPurePath().ToList().Count(c => c == '/');
+                    return FilePath.GetPurePath().Count(c => c == '/');
                 }
                 return -1;
             }

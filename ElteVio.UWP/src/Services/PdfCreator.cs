@@ -217,7 +217,7 @@ namespace ElteVio.UWP.Services
                         {
                             if (exc.ToString().Contains("Spire.PDF Free version is limited"))
                             {
-                                return result.ToArray();
+                                return result;
                             }
                             throw;
                         }

@@ -244,8 +244,6 @@ namespace TelmeNo.Services
         // Save all services
         foreach (var service in services.Services) {
 
-          // Check id
-          var serviceId = service.Uuid;
           service.Dispose();
         } // foreach( [services)
 
